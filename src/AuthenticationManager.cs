@@ -149,6 +149,7 @@ namespace IDCSClient
             IdToken idTokenObj = new IdToken(idToken);
             // Gives the returned token its own copy of the payload.
             idTokenObj.setJObject(new JObject(result));
+            setGroupsAndAppRoles(idTokenObj, result);
             return idTokenObj;
         }
         /// <summary>
@@ -166,7 +167,25 @@ namespace IDCSClient
             JObject result = verifyToken(accessToken);
             AccessToken accessTokenObj = new AccessToken(accessToken);
             accessTokenObj.setJObject(new JObject(result));
+            setGroupsAndAppRoles(accessTokenObj, result);
             return accessTokenObj;
+        }
+
+        /// <summary>
+        /// Hands the payload's groups and app roles, the claims assertClaims looks at, to the token.
+        /// </summary>
+        private void setGroupsAndAppRoles(OAuthToken token, JObject payload)
+        {
+            String groupsTokenClaim = options.ContainsKey(Constants.GROUP_TOKEN_CLAIM) ? options[Constants.GROUP_TOKEN_CLAIM] : Constants.TOKEN_CLAIM_GROUPS;
+            String appRolesTokenClaim = options.ContainsKey(Constants.APP_ROLE_TOKEN_CLAIM) ? options[Constants.APP_ROLE_TOKEN_CLAIM] : Constants.TOKEN_CLAIM_APP_ROLES;
+            foreach (JObject group in payload[groupsTokenClaim] ?? new JArray())
+            {
+                token.getGroups().Add(new Group(group));
+            }
+            foreach (JObject appRole in payload[appRolesTokenClaim] ?? new JArray())
+            {
+                token.getAppRoles().Add(new AppRole(appRole));
+            }
         }
         /// <summary>
         /// Method to get the user to authorization code flow page .

@@ -20,6 +20,42 @@ namespace IDCSClient
             this.jObject = jObject;
         }
 
+        /// <summary>
+        /// A deep copy: later changes to either object are not seen by the other.
+        /// </summary>
+        public JObject(JObject other)
+        {
+            this.jObject = (Newtonsoft.Json.Linq.JObject)other.jObject.DeepClone();
+        }
+
+        public static JObject Parse(string json)
+        {
+            return new JObject(Newtonsoft.Json.Linq.JObject.Parse(json));
+        }
+
+        /// <summary>
+        /// Returns null when the property is missing.
+        /// </summary>
+        public JToken this[string propertyName]
+        {
+            get { return jObject[propertyName]; }
+            set { jObject[propertyName] = value; }
+        }
+
+        public static implicit operator JObject(Newtonsoft.Json.Linq.JObject jObject)
+        {
+            return jObject == null ? null : new JObject(jObject);
+        }
+
+        /// <summary>
+        /// Hands out a deep copy, so what the receiver merges into it (assertClaims does) leaves
+        /// this object, such as a cached token payload, as it was.
+        /// </summary>
+        public static implicit operator Newtonsoft.Json.Linq.JObject(JObject jObject)
+        {
+            return jObject == null ? null : (Newtonsoft.Json.Linq.JObject)jObject.jObject.DeepClone();
+        }
+
         public void Add(string propertyName, JToken value)
         {
             jObject.Add(propertyName, value);

@@ -45,7 +45,7 @@ namespace IDCSClient
 
         public String getTokenIssuer()
         {
-            return metadata["openid-configuration"]["issuer"].ToString();
+            return metadata["openid-configuration"]["issuer"]?.ToString();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -166,6 +167,41 @@ namespace IDCSClient
                 return builder.ToString();
             }
         }
+        /// <summary>
+        /// GETs the url with the given headers and returns the body. Any status but 200 throws
+        /// IdcsException with the status and the body.
+        /// </summary>
+        public static string httpGet(string url, Dictionary<string, string> headers)
+        {
+            HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
+            req.Method = Constants.METHOD_GET;
+            foreach (var header in headers)
+            {
+                req.Headers.Add(header.Key, header.Value);
+            }
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)req.GetResponse();
+            }
+            catch (WebException e)
+            {
+                response = e.Response as HttpWebResponse;
+                if (response == null)
+                {
+                    throw;
+                }
+            }
+            MemoryStream stream_buffer = new MemoryStream();
+            response.GetResponseStream().CopyTo(stream_buffer);
+            String resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
+            if (response.StatusCode != HttpStatusCode.OK)
+            {
+                throw new IdcsException((int)response.StatusCode, resBuffer);
+            }
+            return resBuffer;
+        }
+
         /// <summary>
         /// True for null, empty or whitespace-only strings.
         /// </summary>
