@@ -43,8 +43,9 @@ namespace IDCSClient
 
         /// <summary>
         /// Returns the payload, or null when the signature does not check against the JWKS key
-        /// named by the header's kid (the first key when there is no kid), or when exp has passed
-        /// by more than the TokenClockSkew option in seconds.
+        /// named by the header's kid (the first key when there is no kid), jose-jwt refuses the
+        /// token's alg for an RSA key (none, HS256), or exp has passed by more than the
+        /// TokenClockSkew option in seconds.
         /// </summary>
         public JObject verifyJwtToken(String token)
         {
@@ -70,7 +71,7 @@ namespace IDCSClient
             {
                 payload = JObject.Parse(JWT.Decode(token, cert.GetRSAPublicKey()));
             }
-            catch (JoseException e)
+            catch (Exception e)
             {
                 log.Error("Token signature check failed: " + e.Message);
                 return null;
