@@ -187,8 +187,8 @@ namespace IdcsStandIn
                 return;
             }
             NameValueCollection form = HttpUtility.ParseQueryString(body);
-            JToken user = find("users", "userName", form["username"]);
-            if (user == null || user["password"].ToString() != form["password"])
+            JToken user = signIn(form["username"], form["password"]);
+            if (user == null)
             {
                 send(context, 401, "text/html", "<html><body><p>Wrong user name or password.</p></body></html>");
                 return;
@@ -232,8 +232,8 @@ namespace IdcsStandIn
             }
             else if (grant == "password")
             {
-                user = find("users", "userName", form["username"]);
-                if (user == null || user["password"].ToString() != form["password"])
+                user = signIn(form["username"], form["password"]);
+                if (user == null)
                 {
                     sendError(context, 400, "invalid_grant", "Wrong user name or password");
                     return;
@@ -421,6 +421,15 @@ namespace IdcsStandIn
         private IEnumerable<JToken> getAppRoles(JToken subject)
         {
             return subject["appRoles"].Select(id => find("appRoles", "id", id.ToString()));
+        }
+
+        /// <summary>
+        /// The user with this user name and password, else null.
+        /// </summary>
+        private JToken signIn(String userName, String password)
+        {
+            JToken user = find("users", "userName", userName);
+            return user != null && user["password"].ToString() == password ? user : null;
         }
 
         private JToken find(String list, String attribute, String value)
