@@ -312,15 +312,15 @@ namespace IDCSClient
 
             JObject result = JObject.Parse(resBuffer);
 
-            // The nonce is compared only when an id_token is returned and it carries a nonce
-            // claim. If the token has no nonce, a nonce passed by the caller is not checked.
+            // The nonce is compared when an id_token is returned and either it carries a nonce
+            // claim or the caller passed a nonce. A token without the caller's nonce fails.
             if (result["id_token"] != null)
             {
                 // The id_token payload is read through getUnVerifiedToken before comparing the
                 // nonce.
                 JObject idTokenObj = this.tokenVerifier.getUnVerifiedToken(result["id_token"].ToString());
 
-                if (idTokenObj["nonce"] != null)
+                if (idTokenObj["nonce"] != null || nonce != null)
                 {
 
                     if (nonce == null)

@@ -42,6 +42,10 @@ namespace IDCSClient.Tests
 
             IdcsException e = Assert.Throws<IdcsException>(() => manager.authorizationCode(code(login(url)), "nonce-2"));
             Assert.Contains("Nonce didn't match", e.Message);
+
+            String withoutNonce = manager.getAuthorizationCodeUrl("http://localhost/callback", "openid", "s", null);
+            e = Assert.Throws<IdcsException>(() => manager.authorizationCode(code(login(withoutNonce)), "nonce-1"));
+            Assert.Contains("Nonce didn't match", e.Message);
         }
 
         [Fact]
