@@ -330,7 +330,7 @@ namespace IDCSClient
 
                     // An ordinal, case-sensitive comparison with the nonce that was sent in the
                     // authorize URL.
-                    if (!nonce.Equals(idTokenObj["nonce"].ToString()))
+                    if (!nonce.Equals(idTokenObj["nonce"]?.ToString()))
                     {
                         throw new IdcsException("authorizationCode : Nonce didn't match");
                     }
@@ -754,9 +754,16 @@ namespace IDCSClient
             {
                 signAlg = signature[alg.ToUpper()];
             }
-            
+
+            // The ES algorithms sign with an EC key. The others decode the key into an RSA provider.
+            if (signAlg == JwsAlgorithm.ES256 || signAlg == JwsAlgorithm.ES384 || signAlg == JwsAlgorithm.ES512)
+            {
+                ECDsa ecKey = ECDsa.Create();
+                ecKey.ImportFromPem(privateKey);
+                return JWT.Encode(claims, ecKey, signAlg, headers);
+            }
+
             OpenSSL.PrivateKeyDecoder.OpenSSLPrivateKeyDecoder openSSLPrivateKeyDecoder = new OpenSSL.PrivateKeyDecoder.OpenSSLPrivateKeyDecoder();
-            // The key is always decoded into an RSA provider.
             RSACryptoServiceProvider rSACryptoService = openSSLPrivateKeyDecoder.Decode(privateKey, null);
             
 

@@ -31,6 +31,10 @@ namespace IDCSClient.Tests
             Assert.Equal("RS512", header["alg"].ToString());
             Assert.Equal("JWT", header["typ"].ToString());
             Assert.Throws<IntegrityException>(() => JWT.Decode(assertion, RSA.Create(2048)));
+
+            ECDsa ecKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            String ecAssertion = manager.generateAssertion(ecKey.ExportECPrivateKeyPem(), new Dictionary<String, Object> { { "kid", "k1" } }, claims(), "es256");
+            Assert.Contains("\"sub\":\"alice\"", JWT.Decode(ecAssertion, ecKey).Replace(" ", ""));
         }
 
         [Fact]
