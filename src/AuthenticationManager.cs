@@ -298,16 +298,20 @@ namespace IDCSClient
                 response = e.Response as HttpWebResponse;
                 log.Error("Filed to fetch Token, Status:" + response.StatusCode + ", Message:" + e.Message);
             }
-            Stream stream2 = response.GetResponseStream();
-            MemoryStream stream_buffer = new MemoryStream();
-            stream2.CopyTo(stream_buffer);
-            String resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
-
-            // Only 200 is accepted. Any other status, including other 2xx codes, throws with the
-            // raw response body.
-            if (response.StatusCode != HttpStatusCode.OK)
+            String resBuffer;
+            using (response)
             {
-                throw new IdcsException((int)response.StatusCode, resBuffer);
+                Stream stream2 = response.GetResponseStream();
+                MemoryStream stream_buffer = new MemoryStream();
+                stream2.CopyTo(stream_buffer);
+                resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
+
+                // Only 200 is accepted. Any other status, including other 2xx codes, throws with
+                // the raw response body.
+                if (response.StatusCode != HttpStatusCode.OK)
+                {
+                    throw new IdcsException((int)response.StatusCode, resBuffer);
+                }
             }
 
             JObject result = JObject.Parse(resBuffer);
@@ -404,14 +408,18 @@ namespace IDCSClient
                 response = e.Response as HttpWebResponse;
                 log.Error("Filed to fetch Token, Status:" + response.StatusCode + ", Message:" + e.Message);
             }
-            Stream stream2 = response.GetResponseStream();
-            MemoryStream stream_buffer = new MemoryStream();
-            stream2.CopyTo(stream_buffer);
-            String resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
-
-            if (response.StatusCode != HttpStatusCode.OK)
+            String resBuffer;
+            using (response)
             {
-                throw new IdcsException((int)response.StatusCode, resBuffer);
+                Stream stream2 = response.GetResponseStream();
+                MemoryStream stream_buffer = new MemoryStream();
+                stream2.CopyTo(stream_buffer);
+                resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
+
+                if (response.StatusCode != HttpStatusCode.OK)
+                {
+                    throw new IdcsException((int)response.StatusCode, resBuffer);
+                }
             }
 
             JObject result = JObject.Parse(resBuffer);
@@ -476,14 +484,18 @@ namespace IDCSClient
                 response = e.Response as HttpWebResponse;
                 log.Error("Filed to fetch Token, Status:" + response.StatusCode + ", Message:" + e.Message);
             }
-            Stream stream2 = response.GetResponseStream();
-            MemoryStream stream_buffer = new MemoryStream();
-            stream2.CopyTo(stream_buffer);
-            String resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
-
-            if (response.StatusCode != HttpStatusCode.OK)
+            String resBuffer;
+            using (response)
             {
-                throw new IdcsException((int)response.StatusCode, resBuffer);
+                Stream stream2 = response.GetResponseStream();
+                MemoryStream stream_buffer = new MemoryStream();
+                stream2.CopyTo(stream_buffer);
+                resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
+
+                if (response.StatusCode != HttpStatusCode.OK)
+                {
+                    throw new IdcsException((int)response.StatusCode, resBuffer);
+                }
             }
 
             JObject result = JObject.Parse(resBuffer);
@@ -550,14 +562,18 @@ namespace IDCSClient
                 response = e.Response as HttpWebResponse;
                 log.Error("Filed to fetch Token, Status:" + response.StatusCode + ", Message:" + e.Message);
             }
-            Stream stream2 = response.GetResponseStream();
-            MemoryStream stream_buffer = new MemoryStream();
-            stream2.CopyTo(stream_buffer);
-            String resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
-
-            if (response.StatusCode != HttpStatusCode.OK)
+            String resBuffer;
+            using (response)
             {
-                throw new IdcsException((int)response.StatusCode, resBuffer);
+                Stream stream2 = response.GetResponseStream();
+                MemoryStream stream_buffer = new MemoryStream();
+                stream2.CopyTo(stream_buffer);
+                resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
+
+                if (response.StatusCode != HttpStatusCode.OK)
+                {
+                    throw new IdcsException((int)response.StatusCode, resBuffer);
+                }
             }
 
             JObject result = JObject.Parse(resBuffer);
@@ -623,14 +639,18 @@ namespace IDCSClient
                 response = e.Response as HttpWebResponse;
                 log.Error("Filed to fetch Token, Status:" + response.StatusCode + ", Message:" + e.Message);
             }
-            Stream stream2 = response.GetResponseStream();
-            MemoryStream stream_buffer = new MemoryStream();
-            stream2.CopyTo(stream_buffer);
-            String resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
-
-            if (response.StatusCode != HttpStatusCode.OK)
+            String resBuffer;
+            using (response)
             {
-                throw new IdcsException((int)response.StatusCode, resBuffer);
+                Stream stream2 = response.GetResponseStream();
+                MemoryStream stream_buffer = new MemoryStream();
+                stream2.CopyTo(stream_buffer);
+                resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
+
+                if (response.StatusCode != HttpStatusCode.OK)
+                {
+                    throw new IdcsException((int)response.StatusCode, resBuffer);
+                }
             }
 
             JObject result = JObject.Parse(resBuffer);
@@ -690,14 +710,18 @@ namespace IDCSClient
                 response = e.Response as HttpWebResponse;
                 log.Error("Filed to fetch Token, Status:" + response.StatusCode + ", Message:" + e.Message);
             }
-            Stream stream2 = response.GetResponseStream();
-            MemoryStream stream_buffer = new MemoryStream();
-            stream2.CopyTo(stream_buffer);
-            String resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
-
-            if (response.StatusCode !=HttpStatusCode.OK)
+            String resBuffer;
+            using (response)
             {
-                throw new IdcsException((int)response.StatusCode, resBuffer);
+                Stream stream2 = response.GetResponseStream();
+                MemoryStream stream_buffer = new MemoryStream();
+                stream2.CopyTo(stream_buffer);
+                resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
+
+                if (response.StatusCode !=HttpStatusCode.OK)
+                {
+                    throw new IdcsException((int)response.StatusCode, resBuffer);
+                }
             }
 
             JObject result = JObject.Parse(resBuffer);

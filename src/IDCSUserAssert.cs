@@ -159,16 +159,20 @@ namespace IDCSClient
             log.Error("Filed to fetch Claims, Status:" + httpWebResponse.StatusCode + ", Message:" +  e.Message);
     	}
 
-        Stream responseStream = httpWebResponse.GetResponseStream();
-        MemoryStream memoryStream = new MemoryStream();
-        responseStream.CopyTo(memoryStream);
-
-        // THIS IS THE RESPONSE BODY AS STRING:
-        string response = Encoding.UTF8.GetString(memoryStream.ToArray());
-	    // Only 200 and 201 are accepted.
-	    if ((httpWebResponse.StatusCode != HttpStatusCode.OK) && (httpWebResponse.StatusCode != HttpStatusCode.Created))
+        string response;
+        using (httpWebResponse)
         {
-            throw new IdcsException((int)httpWebResponse.StatusCode, response);
+            Stream responseStream = httpWebResponse.GetResponseStream();
+            MemoryStream memoryStream = new MemoryStream();
+            responseStream.CopyTo(memoryStream);
+
+            // THIS IS THE RESPONSE BODY AS STRING:
+            response = Encoding.UTF8.GetString(memoryStream.ToArray());
+            // Only 200 and 201 are accepted.
+            if ((httpWebResponse.StatusCode != HttpStatusCode.OK) && (httpWebResponse.StatusCode != HttpStatusCode.Created))
+            {
+                throw new IdcsException((int)httpWebResponse.StatusCode, response);
+            }
         }
         Newtonsoft.Json.Linq.JObject assertJson = Newtonsoft.Json.Linq.JObject.Parse(response);
 	

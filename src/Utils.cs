@@ -192,14 +192,17 @@ namespace IDCSClient
                     throw;
                 }
             }
-            MemoryStream stream_buffer = new MemoryStream();
-            response.GetResponseStream().CopyTo(stream_buffer);
-            String resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
-            if (response.StatusCode != HttpStatusCode.OK)
+            using (response)
             {
-                throw new IdcsException((int)response.StatusCode, resBuffer);
+                MemoryStream stream_buffer = new MemoryStream();
+                response.GetResponseStream().CopyTo(stream_buffer);
+                String resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
+                if (response.StatusCode != HttpStatusCode.OK)
+                {
+                    throw new IdcsException((int)response.StatusCode, resBuffer);
+                }
+                return resBuffer;
             }
-            return resBuffer;
         }
 
         /// <summary>
