@@ -48,13 +48,15 @@ namespace IDCSClient
             tokenVerifier = new TokenVerifier(options, fqsCache);
             if (signature == null)
             {
-                signature = new Dictionary<string, JwsAlgorithm>();
-                signature["RS256"] = JwsAlgorithm.RS256;
-                signature["RS384"] = JwsAlgorithm.RS384;
-                signature["RS512"] = JwsAlgorithm.RS512;
-                signature["ES256"] = JwsAlgorithm.ES256;
-                signature["ES384"] = JwsAlgorithm.ES384;
-                signature["ES512"] = JwsAlgorithm.ES512;
+                // Filled before it is shared, so no thread sees it half-filled.
+                Dictionary<string, JwsAlgorithm> algorithms = new Dictionary<string, JwsAlgorithm>();
+                algorithms["RS256"] = JwsAlgorithm.RS256;
+                algorithms["RS384"] = JwsAlgorithm.RS384;
+                algorithms["RS512"] = JwsAlgorithm.RS512;
+                algorithms["ES256"] = JwsAlgorithm.ES256;
+                algorithms["ES384"] = JwsAlgorithm.ES384;
+                algorithms["ES512"] = JwsAlgorithm.ES512;
+                signature = algorithms;
             }
         }
 
