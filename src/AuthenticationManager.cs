@@ -298,6 +298,10 @@ namespace IDCSClient
             catch (WebException e)
             {
                 response = e.Response as HttpWebResponse;
+                if (response == null)
+                {
+                    throw;
+                }
                 log.Error("Filed to fetch Token, Status:" + response.StatusCode + ", Message:" + e.Message);
             }
             String resBuffer;
@@ -408,6 +412,10 @@ namespace IDCSClient
             catch (WebException e)
             {
                 response = e.Response as HttpWebResponse;
+                if (response == null)
+                {
+                    throw;
+                }
                 log.Error("Filed to fetch Token, Status:" + response.StatusCode + ", Message:" + e.Message);
             }
             String resBuffer;
@@ -484,6 +492,10 @@ namespace IDCSClient
             catch (WebException e)
             {
                 response = e.Response as HttpWebResponse;
+                if (response == null)
+                {
+                    throw;
+                }
                 log.Error("Filed to fetch Token, Status:" + response.StatusCode + ", Message:" + e.Message);
             }
             String resBuffer;
@@ -562,6 +574,10 @@ namespace IDCSClient
             catch (WebException e)
             {
                 response = e.Response as HttpWebResponse;
+                if (response == null)
+                {
+                    throw;
+                }
                 log.Error("Filed to fetch Token, Status:" + response.StatusCode + ", Message:" + e.Message);
             }
             String resBuffer;
@@ -639,6 +655,10 @@ namespace IDCSClient
             catch (WebException e)
             {
                 response = e.Response as HttpWebResponse;
+                if (response == null)
+                {
+                    throw;
+                }
                 log.Error("Filed to fetch Token, Status:" + response.StatusCode + ", Message:" + e.Message);
             }
             String resBuffer;
@@ -710,6 +730,10 @@ namespace IDCSClient
             catch (WebException e)
             {
                 response = e.Response as HttpWebResponse;
+                if (response == null)
+                {
+                    throw;
+                }
                 log.Error("Filed to fetch Token, Status:" + response.StatusCode + ", Message:" + e.Message);
             }
             String resBuffer;
