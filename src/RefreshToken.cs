@@ -2,7 +2,7 @@ namespace IDCSClient
 {
     public class RefreshToken : OAuthToken
     { 
-            public RefreshToken(string accessToken) : base(accessToken)
+            public RefreshToken(string refreshToken) : base(refreshToken)
             {
                 // Sets the kind so getType reports REFRESH_TOKEN.
                 type = TokenType.REFRESH_TOKEN;
