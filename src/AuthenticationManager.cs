@@ -93,7 +93,7 @@ namespace IDCSClient
                 string tokenValidationLevel = options.ContainsKey("TokenValidationLevel") ? options["TokenValidationLevel"] : "FULL";
                 // Access tokens (tok_type "AT") pass false to validateAudience. Every other token
                 // type passes true.
-                bool verificationType = "AT".Equals(payload["tok_type"].ToString()) ? false : true;
+                bool isIdToken = !"AT".Equals(payload["tok_type"].ToString());
 
                 if (tokenValidationLevel.Equals("FULL") || tokenValidationLevel.Equals("NORMAL"))
                 {
@@ -113,7 +113,7 @@ namespace IDCSClient
                     }
 
                     //Validate Audience
-                    if (tokenValidationLevel.Equals("FULL") && !tokenVerifier.validateAudience(payload, verificationType))
+                    if (tokenValidationLevel.Equals("FULL") && !tokenVerifier.validateAudience(payload, isIdToken))
                     {
                         throw new IdcsException("Failed to validate Audience");
                     }
