@@ -285,10 +285,10 @@ namespace IDCSClient
             req.ContentType = "application/x-www-form-urlencoded";
             req.ContentLength = data.Length;
             req.Headers.Add("Authorization", value);
-            Stream stream1 = req.GetRequestStream();
+            Stream requestStream = req.GetRequestStream();
 
-            stream1.Write(data, 0, data.Length);
-            stream1.Close();
+            requestStream.Write(data, 0, data.Length);
+            requestStream.Close();
             HttpWebResponse response;
 
             try
@@ -307,9 +307,9 @@ namespace IDCSClient
             String resBuffer;
             using (response)
             {
-                Stream stream2 = response.GetResponseStream();
+                Stream responseStream = response.GetResponseStream();
                 MemoryStream stream_buffer = new MemoryStream();
-                stream2.CopyTo(stream_buffer);
+                responseStream.CopyTo(stream_buffer);
                 resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
 
                 // Only 200 is accepted. Any other status, including other 2xx codes, throws with
@@ -399,10 +399,10 @@ namespace IDCSClient
             req.ContentType = "application/x-www-form-urlencoded";
             req.ContentLength = data.Length;
             req.Headers.Add("Authorization", value);
-            Stream stream1 = req.GetRequestStream();
+            Stream requestStream = req.GetRequestStream();
 
-            stream1.Write(data, 0, data.Length);
-            stream1.Close();
+            requestStream.Write(data, 0, data.Length);
+            requestStream.Close();
             HttpWebResponse response;
 
             try
@@ -421,9 +421,9 @@ namespace IDCSClient
             String resBuffer;
             using (response)
             {
-                Stream stream2 = response.GetResponseStream();
+                Stream responseStream = response.GetResponseStream();
                 MemoryStream stream_buffer = new MemoryStream();
-                stream2.CopyTo(stream_buffer);
+                responseStream.CopyTo(stream_buffer);
                 resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
 
                 if (response.StatusCode != HttpStatusCode.OK)
@@ -479,10 +479,10 @@ namespace IDCSClient
             req.ContentType = "application/x-www-form-urlencoded";
             req.ContentLength = data.Length;
             req.Headers.Add("Authorization", value);
-            Stream stream1 = req.GetRequestStream();
+            Stream requestStream = req.GetRequestStream();
 
-            stream1.Write(data, 0, data.Length);
-            stream1.Close();
+            requestStream.Write(data, 0, data.Length);
+            requestStream.Close();
             HttpWebResponse response;
 
             try
@@ -501,9 +501,9 @@ namespace IDCSClient
             String resBuffer;
             using (response)
             {
-                Stream stream2 = response.GetResponseStream();
+                Stream responseStream = response.GetResponseStream();
                 MemoryStream stream_buffer = new MemoryStream();
-                stream2.CopyTo(stream_buffer);
+                responseStream.CopyTo(stream_buffer);
                 resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
 
                 if (response.StatusCode != HttpStatusCode.OK)
@@ -561,10 +561,10 @@ namespace IDCSClient
             req.Method = "POST";
             req.ContentType = "application/x-www-form-urlencoded";
             req.ContentLength = data.Length;
-            Stream stream1 = req.GetRequestStream();
+            Stream requestStream = req.GetRequestStream();
 
-            stream1.Write(data, 0, data.Length);
-            stream1.Close();
+            requestStream.Write(data, 0, data.Length);
+            requestStream.Close();
             HttpWebResponse response;
 
             try
@@ -583,9 +583,9 @@ namespace IDCSClient
             String resBuffer;
             using (response)
             {
-                Stream stream2 = response.GetResponseStream();
+                Stream responseStream = response.GetResponseStream();
                 MemoryStream stream_buffer = new MemoryStream();
-                stream2.CopyTo(stream_buffer);
+                responseStream.CopyTo(stream_buffer);
                 resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
 
                 if (response.StatusCode != HttpStatusCode.OK)
@@ -642,10 +642,10 @@ namespace IDCSClient
             req.ContentType = "application/x-www-form-urlencoded";
             req.ContentLength = data.Length;
             req.Headers.Add("Authorization", value);
-            Stream stream1 = req.GetRequestStream();
+            Stream requestStream = req.GetRequestStream();
 
-            stream1.Write(data, 0, data.Length);
-            stream1.Close();
+            requestStream.Write(data, 0, data.Length);
+            requestStream.Close();
             HttpWebResponse response;
 
             try
@@ -664,9 +664,9 @@ namespace IDCSClient
             String resBuffer;
             using (response)
             {
-                Stream stream2 = response.GetResponseStream();
+                Stream responseStream = response.GetResponseStream();
                 MemoryStream stream_buffer = new MemoryStream();
-                stream2.CopyTo(stream_buffer);
+                responseStream.CopyTo(stream_buffer);
                 resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
 
                 if (response.StatusCode != HttpStatusCode.OK)
@@ -718,10 +718,10 @@ namespace IDCSClient
             req.ContentType = "application/x-www-form-urlencoded";
             req.ContentLength = data.Length;
             req.Headers.Add("Authorization", value);
-            Stream stream1 = req.GetRequestStream();
+            Stream requestStream = req.GetRequestStream();
 
-            stream1.Write(data, 0, data.Length);
-            stream1.Close();
+            requestStream.Write(data, 0, data.Length);
+            requestStream.Close();
             HttpWebResponse response;
             try
             {
@@ -739,9 +739,9 @@ namespace IDCSClient
             String resBuffer;
             using (response)
             {
-                Stream stream2 = response.GetResponseStream();
+                Stream responseStream = response.GetResponseStream();
                 MemoryStream stream_buffer = new MemoryStream();
-                stream2.CopyTo(stream_buffer);
+                responseStream.CopyTo(stream_buffer);
                 resBuffer = Encoding.UTF8.GetString(stream_buffer.ToArray());
 
                 if (response.StatusCode !=HttpStatusCode.OK)
