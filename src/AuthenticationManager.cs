@@ -814,10 +814,10 @@ namespace IDCSClient
             }
 
             OpenSSL.PrivateKeyDecoder.OpenSSLPrivateKeyDecoder openSSLPrivateKeyDecoder = new OpenSSL.PrivateKeyDecoder.OpenSSLPrivateKeyDecoder();
-            RSACryptoServiceProvider rSACryptoService = openSSLPrivateKeyDecoder.Decode(privateKey, null);
+            RSACryptoServiceProvider rsaKey = openSSLPrivateKeyDecoder.Decode(privateKey, null);
             
 
-            return JWT.Encode(claims, rSACryptoService, signAlg, headers);
+            return JWT.Encode(claims, rsaKey, signAlg, headers);
         }
 
         /// <summary>
