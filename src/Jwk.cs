@@ -12,8 +12,8 @@ namespace IDCSClient
 
         public Jwk (JObject jwk) {
             this.jwk = jwk;
-            // 60*1440 = 86400 seconds, so the expiry is creation time plus one day.
-            this.expiry = DateTimeOffset.Now.ToUnixTimeSeconds() + (60*1440);
+            // CACHE_TTL_DEFAULT is 86400 seconds, so the expiry is creation time plus one day.
+            this.expiry = DateTimeOffset.Now.ToUnixTimeSeconds() + Constants.CACHE_TTL_DEFAULT;
         }
         public long getExpiry() 
         {

@@ -14,9 +14,9 @@ namespace IDCSClient
         public Metadata ( JObject metadata) 
         {
             this.metadata = metadata;
-            // Unix seconds plus 60*1440 = 86400, one day. Example: created at 1000 gives an expiry
-            // of 87400.
-            this.expiry = DateTimeOffset.Now.ToUnixTimeSeconds() + (60*1440);
+            // Unix seconds plus META_DATA_CACHE_TTL_DEFAULT, 86400, one day. Example: created at
+            // 1000 gives an expiry of 87400.
+            this.expiry = DateTimeOffset.Now.ToUnixTimeSeconds() + Constants.META_DATA_CACHE_TTL_DEFAULT;
         }
         public long getExpiry() 
         {
