@@ -109,7 +109,7 @@ namespace IDCSClient
 		    if (subType == null || !subType.Equals("client")) {
 			    body.Add(Constants.IDCS_MAPPING_ATTRIBUTE,
 					    options.ContainsKey(Constants.USER_ID_RES_ATTR) ?
-								    options[Constants.USER_ID_RES_ATTR].ToString() :
+								    options[Constants.USER_ID_RES_ATTR] :
 								    Constants.MAPPING_ATTR_ID);
 		    }
 	    }
